@@ -1,0 +1,59 @@
+using System.Diagnostics;
+using System.IO;
+using RentaNo;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class SplashTests
+{
+    static Process Start(string file, string args)
+    {
+        return Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false });
+    }
+
+    static Process Splash(Process watched)
+    {
+        string exe = Path.Combine(Path.GetDirectoryName(typeof(SplashTests).Assembly.Location), "ObtaFen");
+        return Start(exe, exe + ".exe --mode update --theme light --pid " + watched.Id);
+    }
+
+    [Fact]
+    public void ClosesOnceThePidHasExited()
+    {
+        Process installer = Start("sleep", "4");
+        Process splash = Splash(installer);
+        Assert.True(splash.WaitForExit(20000));
+        Assert.True(installer.HasExited);
+        Assert.Equal(0, splash.ExitCode);
+    }
+
+    [Fact]
+    public void ASecondSplashClosesTheFirst()
+    {
+        Process first = Splash(Process.GetCurrentProcess());
+        Assert.False(first.WaitForExit(3000));
+        Process second = Splash(Start("sleep", "1"));
+        Assert.True(first.WaitForExit(10000));
+        Assert.True(second.WaitForExit(20000));
+        Assert.Equal(0, second.ExitCode);
+    }
+
+    [Fact]
+    public void ParsesEachOptionAndIgnoresAWrongValue()
+    {
+        Options o = Options.Parse(new[] { "--mode", "update", "--pid", "42", "--expect", "tray", "--theme", "dark", "--state", "1200" });
+        Assert.False(o.Install);
+        Assert.Equal(42, o.Pid);
+        Assert.False(o.ExpectWindow);
+        Assert.True(o.Dark);
+        Assert.Equal("1200", o.State);
+
+        o = Options.Parse(new[] { "--mode", "install", "--pid", "x", "--expect", "window", "--theme", "blue" });
+        Assert.True(o.Install);
+        Assert.Equal(0, o.Pid);
+        Assert.True(o.ExpectWindow);
+        Assert.Null(o.Dark);
+        Assert.Equal("", o.State);
+    }
+}
