@@ -3,6 +3,7 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj
+gcc -shared -fPIC -o bin/libchakra.so stubs/chakra/chakra.c -lduktape
 # Mono names a process after its runtime's file: this copy of it, bin/ObtaFen, starts bin/ObtaFen.exe
 # as a process named ObtaFen, as on Windows, so that a new splash finds and closes the running ones.
 cp "$(readlink -f "$(command -v mono)")" bin/ObtaFen
