@@ -40,6 +40,22 @@ public class SplashTests
     }
 
     [Fact]
+    public void LogsAMissingEngineAndRunsWithoutTheOrb()
+    {
+        string temp = Path.Combine(Path.GetTempPath(), "splash-test-" + Process.GetCurrentProcess().Id);
+        Directory.CreateDirectory(temp);
+        string bin = Path.GetDirectoryName(typeof(SplashTests).Assembly.Location);
+        File.Copy(Path.Combine(bin, "ObtaFen.exe"), Path.Combine(temp, "ObtaFen.exe"), true);
+        var start = new ProcessStartInfo(Path.Combine(bin, "ObtaFen"), Path.Combine(temp, "ObtaFen.exe") + " --pid " + Start("sleep", "1").Id) { UseShellExecute = false };
+        start.EnvironmentVariables["TMPDIR"] = temp;
+        Process splash = Process.Start(start);
+        Assert.True(splash.WaitForExit(20000));
+        Assert.Equal(0, splash.ExitCode);
+        Assert.Contains("chakra.dll not found", File.ReadAllText(Path.Combine(temp, "rentano", "splash.log")));
+        Directory.Delete(temp, true);
+    }
+
+    [Fact]
     public void ParsesEachOptionAndIgnoresAWrongValue()
     {
         Options o = Options.Parse(new[] { "--mode", "update", "--pid", "42", "--expect", "tray", "--theme", "dark", "--state", "1200" });

@@ -46,7 +46,8 @@ namespace AlriTra {
     }
 
     internal sealed class Release {
-        public const string Feed = "https://download.drarolio.example/";
+        // DRAROLIO_FEED points the setup at another feed (ending in /), such as stubs/feed on this machine.
+        public static string Feed { get { return Environment.GetEnvironmentVariable("DRAROLIO_FEED") ?? "https://download.drarolio.example/"; } }
         public const string UserAgent = "ObtaFen/1.0";
 
         public string File;
