@@ -7,6 +7,8 @@ using Xunit;
 
 public class SplashTests
 {
+    static readonly string Bin = Path.GetDirectoryName(typeof(SplashTests).Assembly.Location);
+
     static Process Start(string file, string args)
     {
         return Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false });
@@ -14,7 +16,7 @@ public class SplashTests
 
     static Process Splash(Process watched)
     {
-        string exe = Path.Combine(Path.GetDirectoryName(typeof(SplashTests).Assembly.Location), "ObtaFen");
+        string exe = Path.Combine(Bin, "ObtaFen");
         return Start(exe, exe + ".exe --mode update --theme light --pid " + watched.Id);
     }
 
@@ -44,9 +46,8 @@ public class SplashTests
     {
         string temp = Path.Combine(Path.GetTempPath(), "splash-test-" + Process.GetCurrentProcess().Id);
         Directory.CreateDirectory(temp);
-        string bin = Path.GetDirectoryName(typeof(SplashTests).Assembly.Location);
-        File.Copy(Path.Combine(bin, "ObtaFen.exe"), Path.Combine(temp, "ObtaFen.exe"), true);
-        var start = new ProcessStartInfo(Path.Combine(bin, "ObtaFen"), Path.Combine(temp, "ObtaFen.exe") + " --pid " + Start("sleep", "1").Id) { UseShellExecute = false };
+        File.Copy(Path.Combine(Bin, "ObtaFen.exe"), Path.Combine(temp, "ObtaFen.exe"), true);
+        var start = new ProcessStartInfo(Path.Combine(Bin, "ObtaFen"), Path.Combine(temp, "ObtaFen.exe") + " --pid " + Start("sleep", "1").Id) { UseShellExecute = false };
         start.EnvironmentVariables["TMPDIR"] = temp;
         Process splash = Process.Start(start);
         Assert.True(splash.WaitForExit(20000));
