@@ -1,4 +1,4 @@
-/* Stand-in for Windows' chakra.dll (JsRT): the seven functions OrbEngine imports, running the
+/* Stand-in for Windows' chakra.dll (JsRT): the eight functions OrbEngine imports, running the
    scripts on Debian's Duktape. Values are handles into a ring kept in the heap stash; strings
    cross as UTF-16. build.sh compiles it to bin/libchakra.so, which Mono loads for "chakra.dll". */
 #include <stdint.h>
@@ -11,6 +11,7 @@ enum
     JsErrorInvalidArgument = 0x10001,
     JsErrorNullArgument = 0x10002,
     JsErrorNoCurrentContext = 0x10003,
+    JsErrorRuntimeInUse = 0x10007,
     JsErrorOutOfMemory = 0x20001,
     JsErrorScriptException = 0x30001,
     JsErrorScriptCompile = 0x30002
@@ -68,6 +69,14 @@ unsigned JsCreateRuntime(int attributes, void *thread_service, void **runtime)
     if (!runtime) return JsErrorNullArgument;
     *runtime = duk_create_heap_default();
     return *runtime ? JsNoError : JsErrorOutOfMemory;
+}
+
+unsigned JsDisposeRuntime(void *runtime)
+{
+    if (!runtime) return JsErrorInvalidArgument;
+    if (current) return JsErrorRuntimeInUse;
+    duk_destroy_heap(runtime);
+    return JsNoError;
 }
 
 unsigned JsCreateContext(void *runtime, void **context)

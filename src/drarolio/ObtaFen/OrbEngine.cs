@@ -16,6 +16,7 @@ namespace RentaNo
         [DllImport("chakra.dll")] static extern uint JsCreateRuntime(int attributes, IntPtr threadService, out IntPtr runtime);
         [DllImport("chakra.dll")] static extern uint JsCreateContext(IntPtr runtime, out IntPtr context);
         [DllImport("chakra.dll")] static extern uint JsSetCurrentContext(IntPtr context);
+        [DllImport("chakra.dll")] static extern uint JsDisposeRuntime(IntPtr runtime);
         [DllImport("chakra.dll", CharSet = CharSet.Unicode)] static extern uint JsRunScript(string script, UIntPtr sourceContext, string sourceUrl, out IntPtr result);
         [DllImport("chakra.dll")] static extern uint JsConvertValueToString(IntPtr value, out IntPtr str);
         [DllImport("chakra.dll")] static extern uint JsStringToPointer(IntPtr value, out IntPtr buf, out UIntPtr len);
@@ -27,12 +28,13 @@ namespace RentaNo
 
         public static OrbEngine TryCreate(string state, int size, bool dark, bool reduced, float dpr)
         {
+            OrbEngine e = null;
             try
             {
                 string host = Res.Text("orb-host.js");
                 string core = Res.Text("thinkingOrb.js");
                 if (host == null || core == null) throw new Exception("orb scripts are not embedded");
-                var e = new OrbEngine();
+                e = new OrbEngine();
                 Check(JsCreateRuntime(0, IntPtr.Zero, out e.runtime), "JsCreateRuntime");
                 IntPtr ctx;
                 Check(JsCreateContext(e.runtime, out ctx), "JsCreateContext");
@@ -51,6 +53,11 @@ namespace RentaNo
             catch (Exception ex)
             {
                 Log.Write("orb engine unavailable: " + ex.Message);
+            }
+            if (e != null && e.runtime != IntPtr.Zero)
+            {
+                JsSetCurrentContext(IntPtr.Zero);
+                JsDisposeRuntime(e.runtime);
             }
             return null;
         }
