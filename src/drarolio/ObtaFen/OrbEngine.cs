@@ -105,7 +105,7 @@ namespace RentaNo
             var tok = frame.Split(',');
             var inv = CultureInfo.InvariantCulture;
             Func<int, float> F = i => float.Parse(tok[i], inv);
-            Color fill = Color.Black, shadow = Color.Black;
+            Color fill = Color.Black, stroke = Color.Black;
             float lw = 1f, px = 0, py = 0;
             GraphicsPath path = null;
 
@@ -119,7 +119,7 @@ namespace RentaNo
                         p += 5;
                         break;
                     case "2": // setStroke
-                        shadow = Rgba(F(p + 1), F(p + 2), F(p + 3), F(p + 4) * alpha);
+                        stroke = Rgba(F(p + 1), F(p + 2), F(p + 3), F(p + 4) * alpha);
                         p += 5;
                         break;
                     case "3": // lineW
@@ -147,8 +147,8 @@ namespace RentaNo
                         break;
                     case "8": // lineTo
                         float nx = F(p + 1), ny = F(p + 2);
-                        if (shadow.A > 0)
-                            using (var pen = new Pen(shadow, lw) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                        if (stroke.A > 0)
+                            using (var pen = new Pen(stroke, lw) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                                 g.DrawLine(pen, px, py, nx, ny);
                         px = nx; py = ny;
                         p += 3;
